@@ -88,7 +88,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
 
         if (harmony != null)
         {
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
         }
 
         // The values are copied first because RemoveArabicOverlay removes entries from
