@@ -77,9 +77,19 @@ public abstract class Tests
     protected static string LogSince(int mark) { lock (PluginFixture.Log) return PluginFixture.Log.ToString(mark, PluginFixture.Log.Length - mark); }
     protected static int LogMark { get { lock (PluginFixture.Log) return PluginFixture.Log.Length; } }
 
-    protected static object Field(object target, string name)
+    // The shaped display form of one line with no colon, as RTLTMPro gives it.
+    protected static string Shaped(string text)
     {
-        return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        RTLTMPro.FastStringBuilder output = new RTLTMPro.FastStringBuilder(64);
+        RTLTMPro.RTLSupport.FixRTL(text, output, false, false, true);
+        return output.ToString();
+    }
+
+    protected static object Field(object target, string name, object value = null)
+    {
+        FieldInfo field = target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+        if (value != null) field.SetValue(target, value);
+        return field.GetValue(target);
     }
 
     protected static object Call(object target, string name, params object[] args)
