@@ -82,8 +82,8 @@ namespace TMPro
         protected override void OnEnable() { base.OnEnable(); }
     }
 
-    // Setting text writes it to the text component through its setter, as typing does, and
-    // raises onValueChanged.
+    // Setting text does what a typed character does: onValueChanged is raised, then the text is
+    // written to the text component through its setter.
     public class TMP_InputField : Selectable
     {
         public class OnChangeEvent : UnityEvent<string> { }
@@ -99,8 +99,8 @@ namespace TMPro
             {
                 if (m_Text == (value ?? "")) return;
                 m_Text = value ?? "";
-                if (textComponent != null) textComponent.text = m_Text;
                 onValueChanged.Invoke(m_Text);
+                if (textComponent != null) textComponent.text = m_Text;
             }
         }
     }
