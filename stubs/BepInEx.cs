@@ -86,8 +86,11 @@ namespace BepInEx.Configuration
             }
         }
 
+        // A setting bound again gives the entry bound first.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            ConfigEntry<T> bound = (ConfigEntry<T>)entries.Find(e => e.Section == section && e.Key == key);
+            if (bound != null) return bound;
             ConfigEntry<T> entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, Value = defaultValue };
             if (stored.TryGetValue(section + "/" + key, out string text))
                 entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);

@@ -16,6 +16,7 @@ public sealed class PluginFixture
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "arabic-localization-tests-" + Environment.ProcessId);
     public static readonly StringBuilder Log = new StringBuilder();
     public static Transform Tab;
+    public static GameObject Manager;
 
     public PluginFixture()
     {
@@ -31,7 +32,7 @@ public sealed class PluginFixture
             Tests.Label(button.transform, language);
         }
         Console.SetOut(new Tee(Console.Out));
-        Host.LoadPlugins(Host.PluginFolder);
+        Manager = Host.LoadPlugins(Host.PluginFolder);
         Tests.Frames(50);
     }
 
