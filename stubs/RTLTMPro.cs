@@ -14,10 +14,7 @@ namespace RTLTMPro
     {
         private readonly StringBuilder builder;
         public FastStringBuilder(int capacity) { builder = new StringBuilder(capacity); }
-        public int Length { get { return builder.Length; } }
-        public void Append(char ch) { builder.Append(ch); }
         public void Append(string text) { builder.Append(text); }
-        public void Clear() { builder.Clear(); }
         public override string ToString() { return builder.ToString(); }
     }
 

@@ -119,7 +119,7 @@ namespace UnityEngine
             Component component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             components.Add(component);
-            if (activeInHierarchy && component is Behaviour behaviour) behaviour.Start(true);
+            if (activeInHierarchy && component is Behaviour behaviour) behaviour.Wake();
             return component;
         }
 
@@ -236,10 +236,10 @@ namespace UnityEngine
             }
         }
 
-        internal void Start(bool enable)
+        internal void Wake()
         {
             if (!awake) { awake = true; Send(this, "Awake"); }
-            if (enable && isEnabled && this) Send(this, "OnEnable");
+            if (isEnabled && this) Send(this, "OnEnable");
         }
 
         // Runs when go's hierarchy turns active or inactive; children that are inactive
@@ -248,7 +248,7 @@ namespace UnityEngine
         {
             foreach (Behaviour behaviour in go.components.OfType<Behaviour>().ToList())
             {
-                if (value) behaviour.Start(true);
+                if (value) behaviour.Wake();
                 else if (behaviour.isEnabled && behaviour.awake) Send(behaviour, "OnDisable");
             }
             foreach (Transform child in go.transform) if (child.gameObject.activeSelf) Activate(child.gameObject, value);
@@ -463,7 +463,6 @@ namespace UnityEngine
 
     public sealed class GUIContent
     {
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
         public GUIContent(GUIContent src) { text = src.text; }
         public string text { get; set; }

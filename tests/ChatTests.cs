@@ -44,6 +44,13 @@ public sealed class ChatTests : Tests
         Assert.Equal("<color=red>Ali:</color> <color=#FFFFFFFF><b>" + Shaped("مرحبا") + "</b></color>", chat.ChatDisplayOutput.text);
         Assert.Equal(Color.white, chat.ChatDisplayOutput.color);
         Assert.Equal(FontStyles.Bold, chat.ChatDisplayOutput.fontStyle);
+        // A line without a speaker is all body; an open colour tag in the prefix is closed.
+        chat.ChatDisplayOutput.text = "";
+        chat.AddToChatOutput("مرحبا");
+        Assert.Equal("<color=#FFFFFFFF><b>" + Shaped("مرحبا") + "</b></color>", chat.ChatDisplayOutput.text);
+        chat.ChatDisplayOutput.text = "";
+        chat.AddToChatOutput("<color=red>Ali: مرحبا");
+        Assert.Equal("<color=red>Ali: </color><color=#FFFFFFFF><b>" + Shaped("مرحبا") + "</b></color>", chat.ChatDisplayOutput.text);
         chat.AddToChatOutput("Save");
         Assert.EndsWith("</b></color>\nSave", chat.ChatDisplayOutput.text);
         Frames(2);

@@ -42,6 +42,7 @@ public sealed class TextTests : Tests
             { "<b>Save</b>", "<b>" + Shaped("حفظ") + "</b>" }, { "123 ...", "123 ..." },
         };
         for (int i = 0; i < cases.GetLength(0); i++) Assert.Equal(cases[i, 1], Label(null, cases[i, 0]).text);
+        Assert.Equal(Color.black, Label(null, "Milk").color);
         Arabic(false);
         Assert.Equal("Open Store", store.text);
         Assert.Null(store.font);
