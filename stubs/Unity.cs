@@ -301,8 +301,7 @@ namespace UnityEngine
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     {
         private readonly float until;
-        public WaitForSecondsRealtime(float time) { waitTime = time; until = Time.unscaledTime + time; }
-        public float waitTime { get; set; }
+        public WaitForSecondsRealtime(float time) { until = Time.unscaledTime + time; }
         public override bool keepWaiting { get { return Time.unscaledTime < until; } }
     }
 

@@ -50,16 +50,15 @@ public sealed class ShopTests : Tests
         Assert.Equal(new Color(0f, 1f, 0f), spawner.SuperMarketColor);
     }
 
-    private static GameObject Key(Transform letters, string name, string label, float x, float y)
+    private static void Key(Transform letters, string name, string label, float x, float y)
     {
         GameObject key = new GameObject(name, typeof(RectTransform), typeof(Button));
         key.transform.SetParent(letters, false);
         ((RectTransform)key.transform).anchoredPosition = new Vector2(x, y);
         Label(key.transform, label);
-        return key;
     }
 
-    private static Transform Tab(string typed, bool erase, bool reference)
+    private static Transform Tab(bool erase, bool reference)
     {
         PlayMakerFSM fsm = new GameObject("Supermarket_Tab", typeof(RectTransform), typeof(PlayMakerFSM)).GetComponent<PlayMakerFSM>();
         fsm.FsmVariables.StringVariables.Add(new FsmString { Name = "CharacterToAdd" });
@@ -81,7 +80,7 @@ public sealed class ShopTests : Tests
     public void TheNamingTabGetsAnArabicKeyboardOnce()
     {
         Transform letters = null, noErase = null, noReference = null;
-        LoadScene(() => { letters = Tab("", true, true); noErase = Tab("", false, true); noReference = Tab("", true, false); });
+        LoadScene(() => { letters = Tab(true, true); noErase = Tab(false, true); noReference = Tab(true, false); });
         LoadScene(null);
         Assert.Null(noErase.GetComponent<MonoBehaviour>());
         Assert.Equal(3, noErase.childCount);
