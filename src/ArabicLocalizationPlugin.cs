@@ -225,7 +225,9 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
         for (int i = 0; i < text.Length; i++)
         {
             char c = text[i];
-            if (TextUtils.IsGlyphFixedArabicCharacter(c))
+            // The check also passes presentation forms, which are already shaped, so those
+            // (U+FB50 and up) don't count.
+            if (c < '\uFB50' && TextUtils.IsGlyphFixedArabicCharacter(c))
             { return true; }
         }
         return false;

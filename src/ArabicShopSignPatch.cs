@@ -15,7 +15,7 @@ internal static class ArabicShopSignPatch
         bool arabic = false;
         // Any single character in the Arabic block or the Arabic presentation-form ranges marks
         // the whole name as Arabic.
-        foreach (char c in __0) if ((c >= '\u0600' && c <= '\u06ff') || (c >= '\ufb50' && c <= '\ufeff')) arabic = true;
+        foreach (char c in __0) if ((c >= '\u0600' && c <= '\u06ff') || (c >= '\ufb50' && c <= '\ufdff') || (c >= '\ufe70' && c <= '\ufeff')) arabic = true;
         if (!arabic) return true;
         var font = ArabicLocalizationPlugin.GetArabicFont();
         if (font == null) return true;

@@ -20,8 +20,14 @@ namespace RTLTMPro
 
     public static class TextUtils
     {
-        // True for an Arabic letter in its base form, which FixRTL still has to shape.
-        public static bool IsGlyphFixedArabicCharacter(char ch) { return RTLSupport.Isolated.ContainsKey(ch); }
+        // As RTLTMPro's releases answer: true for the letters its shaping converts (with the Persian
+        // letters, tatweel and ZWNJ) and for their presentation forms as well.
+        public static bool IsGlyphFixedArabicCharacter(char ch)
+        {
+            return RTLSupport.Isolated.ContainsKey(ch) || "\u067E\u0686\u0698\u06A9\u06AF\u06CC\u0640\u200C".IndexOf(ch) >= 0 ||
+                (ch >= '\uFE80' && ch <= '\uFEFC') || (ch >= '\uFB56' && ch <= '\uFB59') || (ch >= '\uFB7A' && ch <= '\uFB7D') ||
+                (ch >= '\uFB8A' && ch <= '\uFB95') || (ch >= '\uFBFC' && ch <= '\uFBFF');
+        }
     }
 
     public static class RTLSupport

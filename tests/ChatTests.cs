@@ -51,8 +51,9 @@ public sealed class ChatTests : Tests
         chat.ChatDisplayOutput.text = "";
         chat.AddToChatOutput("<color=red>Ali: مرحبا");
         Assert.Equal("<color=red>Ali: </color><color=#FFFFFFFF><b>" + Shaped("مرحبا") + "</b></color>", chat.ChatDisplayOutput.text);
+        // A new line leaves the line already shaped as it is.
         chat.AddToChatOutput("Save");
-        Assert.EndsWith("</b></color>\nSave", chat.ChatDisplayOutput.text);
+        Assert.Equal("<color=red>Ali: </color><color=#FFFFFFFF><b>" + Shaped("مرحبا") + "</b></color>\nSave", chat.ChatDisplayOutput.text);
         Frames(2);
         Assert.EndsWith("\nSave", chat.ChatDisplayOutput.text);
     }

@@ -104,6 +104,10 @@ public sealed class TextTests : Tests
         text.fontSize = 20;
         text.text = "Play";
         Assert.Equal(Shaped("العب"), text.text);
+        // Enabled again, it keeps the shaped text it shows.
+        text.enabled = false;
+        text.enabled = true;
+        Assert.Equal(Shaped("العب"), text.text);
         Assert.Equal("Arial", text.font.name);
         Assert.True(text.resizeTextForBestFit);
         Assert.Equal(4, text.resizeTextMinSize);
