@@ -15,7 +15,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
-using TopTMPText = TMPro.TMP_Text;
 
 [BepInPlugin("com.supermarkettogether.arabic", "Supermarket Arabic", "1.0.2")]
 public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
@@ -36,8 +35,8 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
     /// </summary>
     private static readonly Dictionary<string, string> LiteralStrings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<Text, LegacyState> LegacyTexts = new Dictionary<Text, LegacyState>();
-    private static readonly Dictionary<int, TopTMPText> TrackedTexts = new Dictionary<int, TopTMPText>();
-    private static readonly HashSet<TopTMPText> PendingTexts = new HashSet<TopTMPText>();
+    private static readonly Dictionary<int, TMP_Text> TrackedTexts = new Dictionary<int, TMP_Text>();
+    private static readonly HashSet<TMP_Text> PendingTexts = new HashSet<TMP_Text>();
     private static ConfigEntry<bool> ArabicEnabled;
     private static TMP_FontAsset ArabicTmpFont;
     private static bool FontInitializationFailed;
@@ -383,14 +382,14 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
         return false;
     }
 
-    private static void TrackText(TopTMPText text)
+    private static void TrackText(TMP_Text text)
     {
         // FindObjectsOfTypeAll also returns prefabs and assets. The scene check keeps only scene
         // instances.
         if (text != null && text.gameObject.scene.IsValid()) TrackedTexts[text.GetInstanceID()] = text;
     }
 
-    private static void EnabledText(TopTMPText text)
+    private static void EnabledText(TMP_Text text)
     {
         TrackText(text);
         ArabicOverlayState state;
@@ -401,7 +400,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
 
     private void DiscoverTexts()
     {
-        foreach (TopTMPText text in Resources.FindObjectsOfTypeAll<TopTMPText>())
+        foreach (TMP_Text text in Resources.FindObjectsOfTypeAll<TMP_Text>())
         {
             TrackText(text);
             if (text != null) PendingTexts.Add(text);
@@ -434,7 +433,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
         if (ReflowRequested)
         {
             // Existing labels keep the exact width used for their last wrap. Resize rebinds them once.
-            foreach (TopTMPText text in TrackedTexts.Values)
+            foreach (TMP_Text text in TrackedTexts.Values)
                 if (text != null) PendingTexts.Add(text);
         }
         // Both flags are cleared on every exit, and the finally clears them even if ScanTexts
@@ -639,7 +638,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
         EnsureArabicUiFont();
         RefreshLocalizedTexts();
         DiscoverTexts();
-        foreach (TopTMPText text in TrackedTexts.Values) if (text != null) PendingTexts.Add(text);
+        foreach (TMP_Text text in TrackedTexts.Values) if (text != null) PendingTexts.Add(text);
         // The scan runs right away instead of waiting for the next canvas render.
         ScanTexts();
         Logger.LogInfo("Arabic language selected.");
@@ -671,7 +670,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
         }
         LegacyTexts.Clear();
         RefreshLocalizedTexts();
-        foreach (TopTMPText text in TrackedTexts.Values) if (text != null) PendingTexts.Add(text);
+        foreach (TMP_Text text in TrackedTexts.Values) if (text != null) PendingTexts.Add(text);
         ScanTexts();
     }
 
@@ -833,9 +832,9 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
     {
         // Copy and clear before the loop, so texts queued while it runs are handled on the next
         // pass instead of mutating the set being iterated.
-        List<TopTMPText> pending = new List<TopTMPText>(PendingTexts);
+        List<TMP_Text> pending = new List<TMP_Text>(PendingTexts);
         PendingTexts.Clear();
-        foreach (TopTMPText text in pending)
+        foreach (TMP_Text text in pending)
         {
             if (text == null || !text.gameObject.scene.IsValid() || !text.gameObject.scene.isLoaded) continue;
             if (text.GetComponentInParent<TMP_InputField>() != null)
@@ -884,7 +883,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
         }
     }
 
-    private static bool ShowArabicOverlay(TopTMPText source, string value)
+    private static bool ShowArabicOverlay(TMP_Text source, string value)
     {
         if (source == null) return false;
         EnsureArabicUiFont();
@@ -966,7 +965,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
         return true;
     }
 
-    private static void ApplyArabicColor(TopTMPText source, string value, ArabicOverlayState state)
+    private static void ApplyArabicColor(TMP_Text source, string value, ArabicOverlayState state)
     {
         // Chat text is drawn in solid white bold so it stays readable.
         ChatController chat = source.GetComponentInParent<ChatController>();
@@ -985,7 +984,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
         }
     }
 
-    private static void RemoveArabicOverlay(TopTMPText source)
+    private static void RemoveArabicOverlay(TMP_Text source)
     {
         if (source == null) return;
         ArabicOverlayState state;
@@ -1022,7 +1021,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
 
     private sealed class ArabicOverlayState
     {
-        public TopTMPText Source;
+        public TMP_Text Source;
         public TMP_FontAsset Font;
         public Material Material;
         public Color Color;
@@ -1041,10 +1040,10 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
         public string LogicalValue;
     }
 
-    [HarmonyPatch(typeof(TopTMPText), nameof(TopTMPText.text), MethodType.Setter)]
+    [HarmonyPatch(typeof(TMP_Text), nameof(TMP_Text.text), MethodType.Setter)]
     private static class TmpTextPatch
     {
-        private static void Prefix(TopTMPText __instance, ref string value)
+        private static void Prefix(TMP_Text __instance, ref string value)
         {
             if (__instance == null) return;
             bool chatInput = __instance.GetComponentInParent<TMP_InputField>() != null;
@@ -1150,14 +1149,14 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
     {
         private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
-            foreach (var method in typeof(TopTMPText).GetMethods(
+            foreach (var method in typeof(TMP_Text).GetMethods(
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
                 if (method.Name == "SetText" || method.Name == "SetCharArray") yield return method;
         }
         /// <summary>
         /// Postfix, so the new text is already set. Writes made during a scan are not requeued.
         /// </summary>
-        private static void Postfix(TopTMPText __instance) { if (!ProcessingTexts && __instance != null) PendingTexts.Add(__instance); }
+        private static void Postfix(TMP_Text __instance) { if (!ProcessingTexts && __instance != null) PendingTexts.Add(__instance); }
     }
 
     [HarmonyPatch(typeof(TextMeshPro), "OnEnable")]
