@@ -462,7 +462,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
             return;
         }
 
-        Button english = null;
+        Button nativeButton = null;
         Button arabic = null;
         List<Button> buttons = new List<Button>();
         for (int i = 0; i < tab.childCount; i++)
@@ -491,7 +491,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
             {
                 // Each non-AR button gets DisableArabic once, tracked by instance id. The last one
                 // found is cloned for AR so it matches the native style.
-                english = button;
+                nativeButton = button;
                 if (BoundLanguageButtons.Add(button.GetInstanceID()))
                 {
                     button.onClick.AddListener(DisableArabic);
@@ -499,33 +499,33 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
             }
         }
 
-        if (arabic != null || english == null)
+        if (arabic != null || nativeButton == null)
         {
             return;
         }
 
-        GameObject copy = UnityEngine.Object.Instantiate(english.gameObject, tab, false);
+        GameObject copy = UnityEngine.Object.Instantiate(nativeButton.gameObject, tab, false);
         copy.name = "LanguageButton (AR)";
-        Button button2 = copy.GetComponent<Button>();
-        TMP_Text label2 = copy.GetComponentInChildren<TMP_Text>(true);
+        Button arabicButton = copy.GetComponent<Button>();
+        TMP_Text arabicLabel = copy.GetComponentInChildren<TMP_Text>(true);
         RectTransform rect = copy.GetComponent<RectTransform>();
-        if (button2 == null || label2 == null || rect == null)
+        if (arabicButton == null || arabicLabel == null || rect == null)
         {
             UnityEngine.Object.Destroy(copy);
             return;
         }
 
-        label2.text = "AR";
-        label2.isRightToLeftText = false;
+        arabicLabel.text = "AR";
+        arabicLabel.isRightToLeftText = false;
         // A new event drops the listeners copied from the original button.
-        button2.onClick = new Button.ButtonClickedEvent();
+        arabicButton.onClick = new Button.ButtonClickedEvent();
         // The native handler resets the selection to EN even when Arabic is selected.
         foreach (MonoBehaviour behaviour in copy.GetComponentsInChildren<MonoBehaviour>(true))
             if (behaviour.GetType().Name == "PlayMakerFSM" || behaviour is UnityEngine.EventSystems.EventTrigger) behaviour.enabled = false;
-        button2.onClick.AddListener(EnableArabic);
-        Navigation navigation = button2.navigation;
+        arabicButton.onClick.AddListener(EnableArabic);
+        Navigation navigation = arabicButton.navigation;
         navigation.mode = Navigation.Mode.None;
-        button2.navigation = navigation;
+        arabicButton.navigation = navigation;
 
         // Row spacing comes from the last two buttons, falling back to the button height, or 56 if
         // there is no rect. Positions of -120 and -60 give a step of 60.
