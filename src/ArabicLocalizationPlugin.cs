@@ -792,7 +792,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
     private void LoadLiteralStrings()
     {
         // Map the embedded English labels to their Arabic translations.
-        using (Stream xml = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Localization_EN.xml"))
+        using (Stream xml = Assembly.GetExecutingAssembly().GetManifestResourceStream("Localization_EN.xml"))
         {
             if (xml == null) return;
             XmlDocument doc = new XmlDocument();
@@ -960,7 +960,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
                     source.GetPreferredValues(ShapeArabic(line), float.PositiveInfinity, float.PositiveInfinity).x);
             }
         }
-        else if (!usesLayoutSizing && value.IndexOf('\n') < 0 && !(value.Length > 80)) source.textWrappingMode = TextWrappingModes.NoWrap;
+        else if (!usesLayoutSizing && value.IndexOf('\n') < 0 && value.Length <= 80) source.textWrappingMode = TextWrappingModes.NoWrap;
         state.RenderedValue = ShapeArabic(display);
         return true;
     }
@@ -1147,7 +1147,7 @@ public sealed class ArabicLocalizationPlugin : BaseUnityPlugin
     [HarmonyPatch]
     private static class SetTextPatch
     {
-        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
             foreach (var method in typeof(TMP_Text).GetMethods(
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
